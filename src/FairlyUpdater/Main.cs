@@ -1,0 +1,105 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Net;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Updater.Utils;
+
+namespace FairlyUpdater
+{
+    public partial class Main : Form
+    {
+        UpdaterStatus status;
+        string rootPath, versionUrl, updateUrl, updateFilePath, version;
+
+        public Main()
+        {
+            rootPath = Directory.GetCurrentDirectory();
+            versionUrl = "https://updates.example/FairlyPlay/main/Version.txt";
+            updateUrl = "https://updates.example/FairlyPlay/raw/main/Launcher.zip";
+            updateFilePath = Path.Combine(rootPath, "updatefile.zip");
+            InitializeComponent();
+            CheckForUpdate();
+        }
+
+        enum UpdaterStatus
+        {
+            checking,
+            updating,
+            starting
+        }
+
+        public async void FairlyUpdate()
+        {
+            WebClient wc = new WebClient();
+            wc.DownloadString(new Uri(versionUrl));
+            
+            string[] files = Directory.GetFiles(rootPath);
+            string[] directories = Directory.GetDirectories(rootPath);
+            foreach (var file in files)
+            {
+                if(file != Application.ExecutablePath)
+                {
+                    File.Delete(file);
+                }
+            }
+            foreach (var dir in directories)
+            {
+                Directory.Delete(dir, true);
+            }
+
+            await wc.DownloadFileTaskAsync(updateUrl, updateFilePath);
+
+            await Task.Run(() => { ZipFile.ExtractToDirectory(updateFilePath, rootPath); });
+            WinReg.SetWinReg("_ver_FairlyPlay", version);
+            await Task.Run(() => { File.Delete(updateFilePath); });
+
+            CheckForUpdate();
+        }
+
+        public void CheckForUpdate()
+        {
+            this.status = UpdaterStatus.checking;
+            WebClient client = new WebClient();
+            
+            string currentVersion = WinReg.GetWinReg("_ver_FairlyPlay", "0.0.0");
+            version = client.DownloadString(versionUrl);
+
+            if (currentVersion != version)
+            {
+                this.status = UpdaterStatus.updating;
+                FairlyUpdate();
+            } 
+            else
+            {
+                this.status = UpdaterStatus.starting;
+                Process.Start(Path.Combine(rootPath, "Launcher.exe"));
+                Close();
+            }
+        }
+
+        private void ActionTimer_Tick(object sender, EventArgs e)
+        {
+            switch (status)
+            {
+                case UpdaterStatus.checking:
+                    {
+                        this.Status.Text = "Checking for Updates..";
+                        break;
+                    }
+                case UpdaterStatus.updating:
+                    {
+                        this.Status.Text = "Updating FairlyPlay..";
+                        break;
+                    }
+                case UpdaterStatus.starting:
+                    {
+                        this.Status.Text = "Starting FairlyPlay..";
+                        break;
+                    }
+            }
+        }
+    }
+}
