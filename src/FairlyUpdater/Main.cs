@@ -17,8 +17,9 @@ namespace FairlyUpdater
         public Main()
         {
             rootPath = Directory.GetCurrentDirectory();
-            versionUrl = "https://updates.example/FairlyPlay/main/Version.txt";
-            updateUrl = "https://updates.example/FairlyPlay/raw/main/Launcher.zip";
+            string updates = Environment.GetEnvironmentVariable("FAIRLYPLAY_UPDATES") ?? "https://updates.example/FairlyPlay";
+            versionUrl = updates + "/main/Version.txt";
+            updateUrl = updates + "/raw/main/Launcher.zip";
             updateFilePath = Path.Combine(rootPath, "updatefile.zip");
             InitializeComponent();
             CheckForUpdate();
