@@ -16,7 +16,7 @@ namespace FairlyUpdater
 
         public Main()
         {
-            rootPath = Directory.GetCurrentDirectory();
+            rootPath = AppDomain.CurrentDomain.BaseDirectory;
             string updates = Environment.GetEnvironmentVariable("FAIRLYPLAY_UPDATES") ?? "https://updates.example/FairlyPlay";
             versionUrl = updates + "/main/Version.txt";
             updateUrl = updates + "/raw/main/Launcher.zip";

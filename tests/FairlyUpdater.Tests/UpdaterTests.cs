@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -18,10 +17,12 @@ namespace FairlyUpdater.Tests
         const string Served = "2.0.0";
         static readonly string Launcher = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Launcher.exe");
         readonly string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        readonly string elsewhere = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         readonly string before = Directory.GetCurrentDirectory();
         readonly HttpListener server = new HttpListener();
         int zipRequests;
         string statusWhileDownloading;
+        Updater updater;
 
         public UpdaterTests()
         {
@@ -34,7 +35,10 @@ namespace FairlyUpdater.Tests
             new Thread(Serve) { IsBackground = true }.Start();
             Environment.SetEnvironmentVariable("FAIRLYPLAY_UPDATES", "http://127.0.0.1:" + port + "/FairlyPlay");
             Directory.CreateDirectory(folder);
-            Directory.SetCurrentDirectory(folder);
+            Directory.CreateDirectory(elsewhere);
+            Directory.SetCurrentDirectory(elsewhere);
+            var domain = AppDomain.CreateDomain(folder, null, new AppDomainSetup { ApplicationBase = folder });
+            updater = (Updater)domain.CreateInstanceFromAndUnwrap(typeof(Updater).Assembly.Location, typeof(Updater).FullName);
         }
 
         void Serve()
@@ -53,7 +57,7 @@ namespace FairlyUpdater.Tests
                     for (int i = 0; i < 100 && statusWhileDownloading != "Updating FairlyPlay.."; i++)
                     {
                         Thread.Sleep(100);
-                        statusWhileDownloading = Application.OpenForms.Cast<Form>().FirstOrDefault()?.Controls["Status"].Text;
+                        statusWhileDownloading = updater.Status;
                     }
                     body = zip.ToArray();
                 }
@@ -62,28 +66,21 @@ namespace FairlyUpdater.Tests
             }
         }
 
-        // Mono's Windows Forms posts every await's continuation to the first thread that used it,
-        // so all starts share one STA thread, as all would in the program.
-        static readonly BlockingCollection<Action> starts = new BlockingCollection<Action>();
-
-        static UpdaterTests()
+        // Runs in the updater's domain, based in the install folder; Mono's registry caches per domain.
+        public class Updater : MarshalByRefObject
         {
-            var thread = new Thread(() => { foreach (var start in starts.GetConsumingEnumerable()) start(); }) { IsBackground = true };
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
+            public string Version { get => WinReg.GetWinReg("_ver_FairlyPlay"); set => WinReg.SetWinReg("_ver_FairlyPlay", value); }
+            public void Run() => AppDomain.CurrentDomain.ExecuteAssembly(typeof(Main).Assembly.Location);
+            public string Status => Application.OpenForms.OfType<Main>().FirstOrDefault()?.Controls["Status"].Text;
         }
 
-        static void Start()
+        void Start()
         {
             Exception error = null;
-            var ended = new ManualResetEventSlim();
-            starts.Add(() =>
-            {
-                try { typeof(Main).Assembly.EntryPoint.Invoke(null, null); }
-                catch (Exception e) { error = e; }
-                ended.Set();
-            });
-            Assert.True(ended.Wait(60000), "the updater did not end");
+            var thread = new Thread(() => { try { updater.Run(); } catch (Exception e) { error = e; } });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            Assert.True(thread.Join(60000), "the updater did not end");
             Assert.Null(error);
         }
 
@@ -101,26 +98,28 @@ namespace FairlyUpdater.Tests
         [Fact]
         public void OlderVersionIsReplacedByTheServedOneThenLaunched()
         {
-            WinReg.SetWinReg("_ver_FairlyPlay", "1.0.0");
-            File.WriteAllText("stale.txt", "old");
-            Directory.CreateDirectory("stale");
+            updater.Version = "1.0.0";
+            File.WriteAllText(Path.Combine(folder, "stale.txt"), "old");
+            Directory.CreateDirectory(Path.Combine(folder, "stale"));
+            File.WriteAllText("unrelated.txt", "kept");
 
             Start();
 
             Assert.Equal("Updating FairlyPlay..", statusWhileDownloading);
-            Assert.False(File.Exists("stale.txt"));
-            Assert.False(Directory.Exists("stale"));
-            Assert.True(File.Exists("Launcher.exe"));
-            Assert.Equal(Served, WinReg.GetWinReg("_ver_FairlyPlay"));
-            Assert.False(File.Exists("updatefile.zip"));
+            Assert.False(File.Exists(Path.Combine(folder, "stale.txt")));
+            Assert.False(Directory.Exists(Path.Combine(folder, "stale")));
+            Assert.True(File.Exists(Path.Combine(folder, "Launcher.exe")));
+            Assert.Equal(Served, updater.Version);
+            Assert.False(File.Exists(Path.Combine(folder, "updatefile.zip")));
+            Assert.True(File.Exists("unrelated.txt"));
             AssertLauncherStarted();
         }
 
         [Fact]
         public void CurrentVersionLaunchesWithoutDownloading()
         {
-            WinReg.SetWinReg("_ver_FairlyPlay", Served);
-            File.Copy(Launcher, "Launcher.exe");
+            updater.Version = Served;
+            File.Copy(Launcher, Path.Combine(folder, "Launcher.exe"));
 
             Start();
 
@@ -133,6 +132,7 @@ namespace FairlyUpdater.Tests
             server.Stop();
             Directory.SetCurrentDirectory(before);
             Directory.Delete(folder, true);
+            Directory.Delete(elsewhere, true);
         }
     }
 }
