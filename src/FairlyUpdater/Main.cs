@@ -35,27 +35,37 @@ namespace FairlyUpdater
         public async void FairlyUpdate()
         {
             WebClient wc = new WebClient();
-            wc.DownloadString(new Uri(versionUrl));
-            
-            string[] files = Directory.GetFiles(rootPath);
-            string[] directories = Directory.GetDirectories(rootPath);
-            foreach (var file in files)
+            try
             {
-                if(file != Application.ExecutablePath)
+                wc.DownloadString(new Uri(versionUrl));
+                await wc.DownloadFileTaskAsync(updateUrl, updateFilePath);
+                wc.Dispose();
+                ZipFile.OpenRead(updateFilePath).Dispose();
+
+                string[] files = Directory.GetFiles(rootPath);
+                string[] directories = Directory.GetDirectories(rootPath);
+                foreach (var file in files)
                 {
-                    File.Delete(file);
+                    if(file != Application.ExecutablePath && file != updateFilePath)
+                    {
+                        File.Delete(file);
+                    }
                 }
+                foreach (var dir in directories)
+                {
+                    Directory.Delete(dir, true);
+                }
+
+                await Task.Run(() => { ZipFile.ExtractToDirectory(updateFilePath, rootPath); });
+                WinReg.SetWinReg("_ver_FairlyPlay", version);
+                await Task.Run(() => { File.Delete(updateFilePath); });
             }
-            foreach (var dir in directories)
+            catch (Exception e)
             {
-                Directory.Delete(dir, true);
+                MessageBox.Show(e.Message, Text);
+                Close();
+                return;
             }
-
-            await wc.DownloadFileTaskAsync(updateUrl, updateFilePath);
-
-            await Task.Run(() => { ZipFile.ExtractToDirectory(updateFilePath, rootPath); });
-            WinReg.SetWinReg("_ver_FairlyPlay", version);
-            await Task.Run(() => { File.Delete(updateFilePath); });
 
             CheckForUpdate();
         }
@@ -66,7 +76,17 @@ namespace FairlyUpdater
             WebClient client = new WebClient();
             
             string currentVersion = WinReg.GetWinReg("_ver_FairlyPlay", "0.0.0");
-            version = client.DownloadString(versionUrl);
+            try
+            {
+                version = client.DownloadString(versionUrl);
+                client.Dispose();
+            }
+            catch (WebException e)
+            {
+                MessageBox.Show(e.Message, Text);
+                Close();
+                return;
+            }
 
             if (currentVersion != version)
             {

@@ -20,7 +20,8 @@ namespace FairlyUpdater.Tests
         readonly string elsewhere = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         readonly string before = Directory.GetCurrentDirectory();
         readonly HttpListener server = new HttpListener();
-        int zipRequests;
+        int zipRequests, messages;
+        bool zipCut;
         string statusWhileDownloading;
         Updater updater;
 
@@ -60,6 +61,7 @@ namespace FairlyUpdater.Tests
                         statusWhileDownloading = updater.Status;
                     }
                     body = zip.ToArray();
+                    if (zipCut) Array.Resize(ref body, body.Length / 2);
                 }
                 context.Response.OutputStream.Write(body, 0, body.Length);
                 context.Response.Close();
@@ -72,6 +74,12 @@ namespace FairlyUpdater.Tests
             public string Version { get => WinReg.GetWinReg("_ver_FairlyPlay"); set => WinReg.SetWinReg("_ver_FairlyPlay", value); }
             public void Run() => AppDomain.CurrentDomain.ExecuteAssembly(typeof(Main).Assembly.Location);
             public string Status => Application.OpenForms.OfType<Main>().FirstOrDefault()?.Controls["Status"].Text;
+            public bool CloseMessage()
+            {
+                var message = Application.OpenForms.Cast<Form>().FirstOrDefault(form => !(form is Main));
+                message?.Invoke(new MethodInvoker(message.Close));
+                return message != null;
+            }
         }
 
         void Start()
@@ -80,7 +88,9 @@ namespace FairlyUpdater.Tests
             var thread = new Thread(() => { try { updater.Run(); } catch (Exception e) { error = e; } });
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            Assert.True(thread.Join(60000), "the updater did not end");
+            for (int i = 0; i < 600 && thread.IsAlive; i++)
+                if (!thread.Join(100) && updater.CloseMessage()) messages++;
+            Assert.False(thread.IsAlive, "the updater did not end");
             Assert.Null(error);
         }
 
@@ -113,6 +123,24 @@ namespace FairlyUpdater.Tests
             Assert.False(File.Exists(Path.Combine(folder, "updatefile.zip")));
             Assert.True(File.Exists("unrelated.txt"));
             AssertLauncherStarted();
+        }
+
+        [Fact]
+        public void CutDownloadOrNoServerKeepsTheInstallAndIsShown()
+        {
+            updater.Version = "1.0.0";
+            File.Copy(Launcher, Path.Combine(folder, "Launcher.exe"));
+            zipCut = true;
+
+            Start();
+
+            Assert.Equal(1, messages);
+            Assert.True(File.Exists(Path.Combine(folder, "Launcher.exe")));
+            Assert.Equal("1.0.0", updater.Version);
+
+            server.Stop();
+            Start();
+            Assert.Equal(2, messages);
         }
 
         [Fact]
